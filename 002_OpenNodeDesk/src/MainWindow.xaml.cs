@@ -2334,7 +2334,9 @@ namespace OpenNodeDesk
                     if (asset.JumpAssetId is { } jumpId)
                     {
                         jumpTarget = _allAssets.FirstOrDefault(a => a.Model.Id == jumpId)?.Model;
-                        if (jumpTarget != null && string.IsNullOrEmpty(jumpTarget.Password) && !string.IsNullOrEmpty(jumpTarget.EncryptedPassword))
+                        if (jumpTarget != null && !string.IsNullOrEmpty(jumpTarget.Password))
+                            jumpPassword = jumpTarget.Password;
+                        else if (jumpTarget != null && !string.IsNullOrEmpty(jumpTarget.EncryptedPassword))
                             jumpPassword = CredentialProtector.Unprotect(jumpTarget.EncryptedPassword);
                     }
 
