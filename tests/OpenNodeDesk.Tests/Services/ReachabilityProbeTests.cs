@@ -55,7 +55,6 @@ public sealed class ReachabilityProbeTests : IDisposable
         probe.StartPeriodicProbe(1, new[] { asset }, store);
         // Edited in the store after the probe took its ids; the probe must not write it back.
         var data = store.Load();
-        store.Save(data with { Assets = { } });
         store.Save(data with { Assets = new List<ServerAsset> { asset with { Name = "edited" } } });
 
         var changed = await completed.Task.WaitAsync(TimeSpan.FromSeconds(10));
