@@ -52,7 +52,6 @@ public sealed class SshJumpConnection : IDisposable
         {
             forward.Dispose();
             client.Dispose();
-            new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0).Start();
             throw;
         }
         return new SshJumpConnection(client, forward);
