@@ -25,7 +25,7 @@ public partial class ExportFieldsDialog
     public const string ResPort = "Insp_Port";
     public const string ResSshKeyPath = "Col_SshKeyPath";
     public const string ResPasswordWarn = "ExpFld_PasswordWarn";
-    public const string ResBtnOk = "Btn_SaveX";
+    public const string ResBtnOk = "Btn_Save";
     public const string ResBtnCancel = "Btn_Cancel";
 }
 

@@ -1,4 +1,4 @@
-// Stand-in for the FastRDP asset API, for trying the cloud sync dialog (FastRdpSyncDialog) on a
+// Stand-in for the asset API that FastRdpApiClient reads, for trying the cloud sync dialog (FastRdpSyncDialog) on a
 // machine without the real service. It is not the real service: it only answers every GET with
 // the JSON array of assets read from a file, and, when given a token, answers 401 to any request
 // that lacks "Authorization: Bearer <token>".

@@ -7,7 +7,7 @@ using OpenNodeDesk.Models;
 namespace OpenNodeDesk.Services;
 
 /// <summary>
-/// Reads the host list from the FastRDP asset API: one GET returning a JSON array of assets whose
+/// Reads the host list from the asset API: one GET returning a JSON array of assets whose
 /// keys are ServerAsset's property names in any letter case.
 /// </summary>
 public sealed class FastRdpApiClient : IDisposable
