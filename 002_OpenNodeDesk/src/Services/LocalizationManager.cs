@@ -164,7 +164,7 @@ public partial class LocalizationManager : INotifyPropertyChanged
         catch (FormatException)
         {
             // If the arguments do not fit the placeholders, the unformatted text is returned.
-            return "";
+            return this[key];
         }
     }
 
