@@ -60,7 +60,7 @@ public partial class SftpWindow : Window
         {
             // The factory runs on a pool thread so a slow or blocking connect doesn't freeze the
             // UI.
-            _client = await Task.Run(() => _clientFactory());
+            _client = await Task.Run(() => { var client = _clientFactory(); client.Connect(); return client; });
             // This has to run after _client is set. SetBusy enables buttons only when a client
             // exists, and the earlier call ran while it was still null.
             SetBusy(false);
