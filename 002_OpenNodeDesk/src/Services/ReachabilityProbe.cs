@@ -17,8 +17,8 @@ public sealed class ReachabilityProbe
     private CancellationTokenSource? _periodic;
 
     /// <summary>
-    /// Raised on a worker thread after each periodic round, with the assets it updated as they
-    /// were saved.
+    /// Raised after each periodic round, with the assets it updated as they were saved. The round
+    /// resumes on the starter's context where it has one, else on a worker thread.
     /// </summary>
     public event EventHandler<List<ServerAsset>>? ProbeCompleted;
 
