@@ -1039,6 +1039,7 @@ namespace OpenNodeDesk
                 return;
 
             asset.Model = ApplyRememberPassword(dlg.Asset, dlg.RememberPassword);
+            asset.TemplateName = ResolveTemplateName(asset.Model.TemplateId);
             asset.UpdateExpiryStatus();
             asset.NotifyFavoriteChanged();
             SaveAssetsToStore();
@@ -1217,9 +1218,9 @@ namespace OpenNodeDesk
             foreach (var model in data.Assets)
             {
                 var vm = new ServerAssetViewModel(model);
-                // Restore last probe status from persistence so previously reachable servers still show latency after restart
+                // Restore last probe status from persistence so previously reachable servers still show as reachable after restart
                 if (model.LastProbeReachable.HasValue)
-                    vm.SetStatus(model.LastProbeReachable.Value ? AssetStatusKind.Latency : AssetStatusKind.Offline);
+                    vm.SetStatus(model.LastProbeReachable.Value ? AssetStatusKind.Online : AssetStatusKind.Offline);
                 vm.TemplateName = ResolveTemplateName(model.TemplateId);
                 RegisterAsset(vm);
             }
@@ -1633,6 +1634,7 @@ namespace OpenNodeDesk
             if (dlg.ShowDialog() == true)
             {
                 var vm = new ServerAssetViewModel(ApplyRememberPassword(dlg.Asset, dlg.RememberPassword));
+                vm.TemplateName = ResolveTemplateName(vm.Model.TemplateId);
                 RegisterAsset(vm);
                 SaveAssetsToStore();
                 ApplyFilter();
@@ -1723,6 +1725,7 @@ namespace OpenNodeDesk
             if (dlg.ShowDialog() == true)
             {
                 asset.Model = ApplyRememberPassword(dlg.Asset, dlg.RememberPassword);
+                asset.TemplateName = ResolveTemplateName(asset.Model.TemplateId);
                 asset.UpdateExpiryStatus();
                 SaveAssetsToStore();
                 ApplyFilter();
@@ -1868,6 +1871,8 @@ namespace OpenNodeDesk
                         // favourite, template and probe fields. Only the Id is kept, so the view
                         // model and any references by Id stay valid.
                         existingVm.Model = pwdProtected with { Id = existingVm.Id }; // Keep original Id for future edits
+                        existingVm.TemplateName = ResolveTemplateName(existingVm.Model.TemplateId);
+                        existingVm.UpdateExpiryStatus();
                         existingVm.NotifyAllChanged();
                         overwritten++;
                     }
@@ -2243,7 +2248,7 @@ namespace OpenNodeDesk
                     {
                         vm.Model = updated;
                         vm.SetStatus(updated.LastProbeReachable == true
-                            ? AssetStatusKind.Latency
+                            ? AssetStatusKind.Online
                             : AssetStatusKind.Offline);
                     }
                 }

@@ -161,7 +161,7 @@ public sealed class AssetStore
                 AssetListHiddenColumns = SanitizeKeyList(loaded.AssetListHiddenColumns, validAssetColumns),
                 AssetListColumnOrder = SanitizeKeyList(loaded.AssetListColumnOrder, validAssetColumns),
                 AssetListColumnWidths = SanitizeWidthMap(loaded.AssetListColumnWidths, validAssetColumns),
-                AssetListFontSize = (loaded.AssetListFontSize >= 10 && loaded.AssetListFontSize <= 24) ? loaded.AssetListFontSize : 14,
+                AssetListFontSize = (loaded.AssetListFontSize >= 9 && loaded.AssetListFontSize <= 24) ? loaded.AssetListFontSize : 14,
                 SshStandaloneWindow = loaded.SshStandaloneWindow,
                 SshTerminalFontSize = (loaded.SshTerminalFontSize >= 9 && loaded.SshTerminalFontSize <= 28) ? loaded.SshTerminalFontSize : 13,
                 SshTerminalScheme = (loaded.SshTerminalScheme >= 0 && loaded.SshTerminalScheme <= 2) ? loaded.SshTerminalScheme : 0,

@@ -9,5 +9,6 @@ public enum SessionStatusKind
     Connected,
     Disconnected,
     Failed,
-    Error
+    // The session cell reads Failed under this name.
+    Error = Failed
 }

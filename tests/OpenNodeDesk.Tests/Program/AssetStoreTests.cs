@@ -109,6 +109,15 @@ public sealed class AssetStoreTests : IDisposable
     }
 
     [Fact]
+    public void Load_KeepsTheTinyListFontSize()
+    {
+        var store = new AssetStore(FilePath);
+        store.Save(new AssetStoreData { AssetListFontSize = 9 });
+
+        Assert.Equal(9, store.Load().AssetListFontSize);
+    }
+
+    [Fact]
     public void MissingEmptyOrCorruptFile_LoadsAsDefaults()
     {
         var defaults = Json(new AssetStoreData());
