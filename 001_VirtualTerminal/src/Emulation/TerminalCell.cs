@@ -11,4 +11,13 @@ internal readonly record struct TerminalCell(Rune Character, int Foreground, int
     public const int DefaultColor = -1;
 
     public static readonly TerminalCell Blank = new(new Rune(' '), DefaultColor, DefaultColor, false, false);
+
+    /// <summary>Combining marks drawn with the character, in the order they arrived.</summary>
+    public string? Marks { get; init; }
+
+    /// <summary>The second cell of a wide character, which holds no character of its own.</summary>
+    public bool IsContinuation => Character.Value == 0;
+
+    /// <summary>What the cell shows: the character with its marks, or nothing for a continuation.</summary>
+    public string Text => IsContinuation ? "" : Character.ToString() + Marks;
 }

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 
 namespace VirtualTerminal.Emulation;
@@ -10,6 +11,9 @@ namespace VirtualTerminal.Emulation;
 internal sealed class TerminalScreen
 {
     private const int ScrollbackLimit = 1000;
+
+    // The VT100 line-drawing set (ESC ( 0) for the characters 0x60 to 0x7E.
+    private const string LineDrawing = "◆▒␉␌␍␊°±␤␋┘┐┌└┼⎺⎻─⎼⎽├┤┴┬│≤≥π≠£·";
 
     private enum ParserState
     {
@@ -45,6 +49,9 @@ internal sealed class TerminalScreen
     private bool _hasDigits;
     private char _privateMarker;
     private bool _hasIntermediate;
+    private char _escapeIntermediate;
+    // G0 designated as the line-drawing set by ESC ( 0, and back to ASCII by ESC ( B.
+    private bool _lineDrawing;
 
     public TerminalScreen(int columns, int rows)
     {
@@ -108,7 +115,7 @@ internal sealed class TerminalScreen
             int start = text.Length;
             foreach (TerminalCell cell in GetDisplayLine(row))
             {
-                text.Append(cell.Character.ToString());
+                text.Append(cell.Text);
             }
             int end = text.Length;
             while (end > start && text[end - 1] == ' ')
@@ -143,14 +150,17 @@ internal sealed class TerminalScreen
             return;
         }
         int shift = Math.Max(0, CursorRow - (rows - 1));
-        if (!_onAlternate)
+        // On the alternate screen the main screen shifts by its own cursor, the one saved on entry.
+        int mainShift = _onAlternate ? Math.Max(0, (_savedCursor?.Row ?? 0) - (rows - 1)) : shift;
+        for (int row = 0; row < mainShift; row++)
         {
-            for (int row = 0; row < shift; row++)
-            {
-                AddScrollback(_main[row]);
-            }
+            AddScrollback(_main[row]);
         }
-        _main = CopyLines(_main, _onAlternate ? 0 : shift, columns, rows);
+        if (_savedCursor is { } saved)
+        {
+            _savedCursor = saved with { Row = Math.Max(0, saved.Row - mainShift) };
+        }
+        _main = CopyLines(_main, mainShift, columns, rows);
         _alternate = CopyLines(_alternate, _onAlternate ? shift : 0, columns, rows);
         _lines = _onAlternate ? _alternate : _main;
         Columns = columns;
@@ -193,6 +203,10 @@ internal sealed class TerminalScreen
                 if (c >= 0x30 && c <= 0x7E)
                 {
                     _state = ParserState.Ground;
+                    if (_escapeIntermediate == '(')
+                    {
+                        _lineDrawing = c == '0';
+                    }
                 }
                 break;
             case ParserState.Csi:
@@ -260,6 +274,7 @@ internal sealed class TerminalScreen
                 if (c >= 0x20 && c <= 0x2F)
                 {
                     _state = ParserState.EscapeIntermediate;
+                    _escapeIntermediate = c;
                 }
                 break;
         }
@@ -438,21 +453,89 @@ internal sealed class TerminalScreen
 
     private void Print(Rune rune)
     {
-        if (_wrapPending)
+        if (_lineDrawing && rune.Value >= 0x60 && rune.Value <= 0x7E)
+        {
+            rune = new Rune(LineDrawing[rune.Value - 0x60]);
+        }
+        UnicodeCategory category = Rune.GetUnicodeCategory(rune);
+        if (category == UnicodeCategory.NonSpacingMark || category == UnicodeCategory.EnclosingMark)
+        {
+            AddMark(rune);
+            return;
+        }
+        int width = IsWide(rune.Value) ? 2 : 1;
+        // A wide character that would start in the last column wraps first.
+        if (_wrapPending || (width == 2 && _autoWrap && CursorColumn == Columns - 1))
         {
             _wrapPending = false;
             SetCursor(CursorRow, 0);
             LineFeed();
         }
-        _lines[CursorRow][CursorColumn] = new TerminalCell(rune, _foreground, _background, _bold, _inverse);
-        if (CursorColumn < Columns - 1)
+        PutCell(CursorColumn, new TerminalCell(rune, _foreground, _background, _bold, _inverse));
+        if (width == 2 && CursorColumn < Columns - 1)
         {
-            CursorColumn++;
+            PutCell(CursorColumn + 1, new TerminalCell(default, _foreground, _background, _bold, _inverse));
         }
-        else if (_autoWrap)
+        if (CursorColumn + width < Columns)
         {
-            _wrapPending = true;
+            CursorColumn += width;
         }
+        else
+        {
+            CursorColumn = Columns - 1;
+            _wrapPending = _autoWrap;
+        }
+    }
+
+    private void PutCell(int column, TerminalCell cell)
+    {
+        TerminalCell[] line = _lines[CursorRow];
+        // The other half of a wide character that is partly overwritten is blanked, as xterm does.
+        if (line[column].IsContinuation && column > 0)
+        {
+            line[column - 1] = BlankCell();
+        }
+        if (column + 1 < Columns && line[column + 1].IsContinuation)
+        {
+            line[column + 1] = BlankCell();
+        }
+        line[column] = cell;
+    }
+
+    /// <summary>A combining mark joins the character before the cursor and takes no cell.</summary>
+    private void AddMark(Rune mark)
+    {
+        int column = _wrapPending ? CursorColumn : CursorColumn - 1;
+        if (column > 0 && _lines[CursorRow][column].IsContinuation)
+        {
+            column--;
+        }
+        if (column >= 0)
+        {
+            TerminalCell cell = _lines[CursorRow][column];
+            _lines[CursorRow][column] = cell with { Marks = cell.Marks + mark.ToString() };
+        }
+    }
+
+    /// <summary>
+    /// East Asian Wide and Fullwidth characters, which take two cells: Hangul, CJK, kana, fullwidth
+    /// forms and the emoji blocks.
+    /// </summary>
+    private static bool IsWide(int value)
+    {
+        return (value >= 0x1100 && value <= 0x115F)
+            || value == 0x2329 || value == 0x232A
+            || (value >= 0x2E80 && value <= 0xA4CF && value != 0x303F)
+            || (value >= 0xAC00 && value <= 0xD7A3)
+            || (value >= 0xF900 && value <= 0xFAFF)
+            || (value >= 0xFE10 && value <= 0xFE19)
+            || (value >= 0xFE30 && value <= 0xFE6F)
+            || (value >= 0xFF00 && value <= 0xFF60)
+            || (value >= 0xFFE0 && value <= 0xFFE6)
+            || (value >= 0x1F300 && value <= 0x1F64F)
+            || (value >= 0x1F680 && value <= 0x1F6C5)
+            || (value >= 0x1F900 && value <= 0x1F9FF)
+            || (value >= 0x20000 && value <= 0x3FFFD);
     }
 
     private void SetCursor(int row, int column)
@@ -521,10 +604,11 @@ internal sealed class TerminalScreen
         {
             _scrollback.RemoveAt(0);
         }
-        else if (_viewOffset > 0)
+        if (_viewOffset > 0)
         {
-            // A view scrolled back stays on the same lines while output arrives.
-            _viewOffset++;
+            // A view scrolled back stays on the same lines while output arrives, as far as the
+            // scrollback still holds them.
+            _viewOffset = Math.Min(_viewOffset + 1, _scrollback.Count);
         }
     }
 
@@ -804,6 +888,7 @@ internal sealed class TerminalScreen
         _bold = false;
         _inverse = false;
         _autoWrap = true;
+        _lineDrawing = false;
         _top = 0;
         _bottom = Rows - 1;
         _savedCursor = null;

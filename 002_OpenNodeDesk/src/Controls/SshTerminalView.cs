@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using OpenNodeDesk.Services;
 using VirtualTerminal;
+using VirtualTerminal.Cursors;
 
 namespace OpenNodeDesk.Controls;
 
@@ -77,6 +78,12 @@ public sealed class SshTerminalView : DockPanel
             Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(scheme.Background)),
             Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(scheme.Foreground))
         };
+        // The default cursor is a white bar, unseen on the light scheme; this one is drawn in
+        // contrast to the background.
+        if (scheme == Schemes[2])
+        {
+            Terminal.CursorRenderer = new AnimatedTerminalCursorRenderer();
+        }
         // The last child fills the rest of the view.
         Children.Add(Terminal);
     }

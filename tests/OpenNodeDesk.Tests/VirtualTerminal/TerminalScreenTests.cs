@@ -24,6 +24,58 @@ public sealed class TerminalScreenTests
     }
 
     [Fact]
+    public void ScrolledBackViewStaysOnItsLinesOnceTheScrollbackIsFull()
+    {
+        TerminalScreen screen = Feed(string.Concat(Enumerable.Range(0, 1005).Select(i => i + "\r\n")));
+        screen.ViewOffset = 10;
+        string view = screen.GetText();
+
+        screen.Feed("more\r\nlines\r\n");
+
+        Assert.Equal(view, screen.GetText());
+    }
+
+    [Fact]
+    public void WideCharacterTakesTwoCellsAndWrapsFromTheLastColumn()
+    {
+        TerminalScreen screen = Feed("汉ab字", 5, 2);
+
+        Assert.Equal("汉ab\n字", screen.GetText());
+        Assert.Equal((1, 2), (screen.CursorRow, screen.CursorColumn));
+    }
+
+    [Fact]
+    public void BackspacingOverWideCharactersAsReadlineDoes()
+    {
+        // Readline steps back two cells for each wide character, then redraws the rest of the line.
+        string back = new('\b', 8);
+        TerminalScreen screen = Feed("echo 汉字汉字" + back + "X汉字汉字" + back, 20, 1);
+
+        Assert.Equal("echo X汉字汉字", screen.GetText());
+        Assert.Equal(6, screen.CursorColumn);
+    }
+
+    [Fact]
+    public void CombiningMarkJoinsThePreviousCell()
+    {
+        TerminalScreen screen = Feed("e\u0301x");
+
+        Assert.Equal("e\u0301", screen[0, 0].Text);
+        Assert.Equal(2, screen.CursorColumn);
+    }
+
+    [Fact]
+    public void LineDrawingSetMapsBoxCharactersUntilAsciiOrReset()
+    {
+        TerminalScreen screen = Feed("\u001b(0lqqk\u001b(B xq", 10, 1);
+        Assert.Equal("┌──┐ xq", screen.GetText());
+
+        screen.Feed("\u001b(0\u001bcq");
+
+        Assert.Equal("q", screen.GetText());
+    }
+
+    [Fact]
     public void ControlsAndCursorMovesPlaceText()
     {
         // CUP is 1-based; A/B/C/D move relative; BS steps back; HT goes to the next multiple of 8.
@@ -123,5 +175,17 @@ public sealed class TerminalScreenTests
         Assert.Equal((1, 3), (screen.CursorRow, screen.CursorColumn));
         screen.ViewOffset = 1;
         Assert.StartsWith("abcdef", screen.GetText());
+    }
+
+    [Fact]
+    public void ResizeOnTheAlternateScreenShiftsTheMainScreenByItsOwnCursor()
+    {
+        TerminalScreen screen = Feed("1\r\n2\r\n3\r\n4\r\n5\r\n$ \u001b[?1049h", 10, 6);
+
+        screen.Resize(10, 3);
+        screen.Feed("\u001b[?1049l");
+
+        Assert.Equal("4\n5\n$", screen.GetText());
+        Assert.Equal((2, 2, 3), (screen.CursorRow, screen.CursorColumn, screen.ScrollbackCount));
     }
 }
