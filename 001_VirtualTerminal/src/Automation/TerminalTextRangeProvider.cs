@@ -65,9 +65,10 @@ internal sealed class TerminalTextRangeProvider : ITextRangeProvider
                 break;
             case TextUnit.Line:
             case TextUnit.Paragraph:
-                // A line includes its trailing '\n': in "ab\ncd", position 1 expands to 0..3.
+                // A line includes its trailing '\n': in "ab\ncd", position 1 expands to 0..3. A
+                // non-empty range ends on its last character's line, so 0..3 stays 0..3.
                 _start = StartOfLine(_start);
-                _end = EndOfLine(_end);
+                _end = EndOfLine(_end > _start ? _end - 1 : _end);
                 break;
             case TextUnit.Document:
             case TextUnit.Page:
@@ -268,10 +269,16 @@ internal sealed class TerminalTextRangeProvider : ITextRangeProvider
             switch (unit)
             {
                 case TextUnit.Character:
-                    next = endpoint + direction;
+                    // The text's ends stop the steps, so a move past them reports what was moved.
+                    next = Math.Clamp(endpoint + direction, 0, _text.Length);
                     break;
                 case TextUnit.Word:
                     next = MoveToWordBoundary(endpoint, direction);
+                    // Punctuation is no word, so a step from it passes one character instead.
+                    if (next == endpoint)
+                    {
+                        next = Math.Clamp(endpoint + direction, 0, _text.Length);
+                    }
                     break;
                 case TextUnit.Line:
                 case TextUnit.Paragraph:
@@ -281,7 +288,7 @@ internal sealed class TerminalTextRangeProvider : ITextRangeProvider
                     next = direction < 0 ? 0 : _text.Length;
                     break;
                 default:
-                    next = endpoint + direction;
+                    next = Math.Clamp(endpoint + direction, 0, _text.Length);
                     break;
             }
             int newEndpoint = next;

@@ -88,6 +88,8 @@ public sealed class AnimatedTerminalCursorRenderer : TerminalCursorRenderer
         _target = cellRect;
         _animationStartUtc = DateTime.UtcNow;
         _animating = true;
+        // Read at each glide, so a FrameInterval set after construction takes effect.
+        _timer.Interval = FrameInterval;
         _timer.Start();
         TerminalControl?.InvalidateVisual();
     }
