@@ -221,16 +221,16 @@ public partial class ConnectionSettingsDrawer : UserControl
             CmbResolutionMode.SelectedIndex = 0; // Session
         }
 
-        // Color depth
-        var colorDepth = asset.RdpColorDepth ?? 32;
+        // Color depth: the asset's own, then the template's, then 32.
+        var colorDepth = asset.RdpColorDepth ?? _currentTemplate?.RdpColorDepth ?? 32;
         CmbColorDepth.SelectedItem = CmbColorDepth.Items.Cast<ComboBoxItem>()
             .FirstOrDefault(i => i.Tag?.ToString() == colorDepth.ToString())
             ?? CmbColorDepth.Items[4]; // default 32
 
-        // Redirect
-        ChkDriveMap.IsChecked = asset.RedirectDrives ?? false;
-        ChkAudio.IsChecked = asset.RedirectAudio ?? true;
-        ChkClipboard.IsChecked = asset.RedirectClipboard ?? true;
+        // Redirect: the asset's own, then the template's, then the defaults.
+        ChkDriveMap.IsChecked = asset.RedirectDrives ?? _currentTemplate?.RedirectDrives ?? false;
+        ChkAudio.IsChecked = asset.RedirectAudio ?? _currentTemplate?.RedirectAudio ?? true;
+        ChkClipboard.IsChecked = asset.RedirectClipboard ?? _currentTemplate?.RedirectClipboard ?? true;
 
         // Protocol visibility
         if (asset.Protocol.Equals("ssh", StringComparison.OrdinalIgnoreCase))
@@ -535,6 +535,7 @@ public partial class ConnectionSettingsDrawer : UserControl
         {
             _currentTemplate = null;
             SetSource(ParamSourceKind.FullCustom);
+            UpdateEffectiveParamsPreview();
             return;
         }
 
@@ -613,22 +614,28 @@ public partial class ConnectionSettingsDrawer : UserControl
 
             var isSsh = _currentAsset.Protocol.Equals("ssh", StringComparison.OrdinalIgnoreCase);
 
-            // Width, height and depth are always stored, falling back to 1920 × 1080 × 32. On the
-            // next bind of this asset, the drawer selects custom mode and the preview labels these
-            // as asset values.
+            // Width and height are stored unless the fit mode is kept, falling back to 1920 × 1080;
+            // on the next bind of this asset, the drawer selects custom mode and the preview
+            // labels them as asset values. In fit mode they stay unset, so the template's or the
+            // top bar's size applies.
+            var isFit = (CmbResolutionMode.SelectedItem as ComboBoxItem)?.Tag as string == "fit";
+            // Depth and redirects that the asset did not have stay unset while they equal the
+            // inherited values, so later template changes still reach them.
+            static T? OwnOrInherited<T>(T? own, T value, T inherited) where T : struct
+                => own is null && value.Equals(inherited) ? null : value;
             var updated = _currentAsset with
             {
                 TemplateId = _currentTemplate?.Id,
-                RdpWidth = resW,
-                RdpHeight = resH,
-                RdpColorDepth = colorDepth,
+                RdpWidth = isFit ? null : resW,
+                RdpHeight = isFit ? null : resH,
+                RdpColorDepth = OwnOrInherited(_currentAsset.RdpColorDepth, colorDepth, _currentTemplate?.RdpColorDepth ?? 32),
                 // SSH 窗口分辨率：null = 继承模板
                 SshWindowWidth  = isSsh ? ParsePositiveInt(TxtSshWidth.Text)  : _currentAsset.SshWindowWidth,
                 SshWindowHeight = isSsh ? ParsePositiveInt(TxtSshHeight.Text) : _currentAsset.SshWindowHeight,
-                RedirectDrives = ChkDriveMap.IsChecked ?? false,
-                RedirectAudio = ChkAudio.IsChecked ?? true,
-                RedirectClipboard = ChkClipboard.IsChecked ?? true,
-                SshKeyPath = TxtSshKeyPath.Text,
+                RedirectDrives = OwnOrInherited(_currentAsset.RedirectDrives, ChkDriveMap.IsChecked ?? false, _currentTemplate?.RedirectDrives ?? false),
+                RedirectAudio = OwnOrInherited(_currentAsset.RedirectAudio, ChkAudio.IsChecked ?? true, _currentTemplate?.RedirectAudio ?? true),
+                RedirectClipboard = OwnOrInherited(_currentAsset.RedirectClipboard, ChkClipboard.IsChecked ?? true, _currentTemplate?.RedirectClipboard ?? true),
+                SshKeyPath = isSsh ? TxtSshKeyPath.Text : _currentAsset.SshKeyPath,
                 Port = isSsh && int.TryParse(TxtSshPort.Text, out var p) ? p : _currentAsset.Port,
                 Username = isSsh ? TxtSshUsername.Text : _currentAsset.Username,
             };

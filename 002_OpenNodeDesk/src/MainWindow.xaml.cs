@@ -2238,7 +2238,8 @@ namespace OpenNodeDesk
         private void OnProbeCompleted(object? sender, List<ServerAsset> updatedList)
         {
             // Probe results may arrive on a worker thread, so the view models are updated through
-            // the dispatcher. Each matched asset's model is replaced by the probe's copy.
+            // the dispatcher. Only the probe fields are copied, so edits made while the probe ran
+            // are kept.
             Dispatcher.InvokeAsync(() =>
             {
                 var updatedMap = updatedList.ToDictionary(a => a.Id);
@@ -2246,7 +2247,7 @@ namespace OpenNodeDesk
                 {
                     if (updatedMap.TryGetValue(vm.Id, out var updated))
                     {
-                        vm.Model = updated;
+                        vm.Model = vm.Model with { LastProbeReachable = updated.LastProbeReachable, LastProbeAt = updated.LastProbeAt };
                         vm.SetStatus(updated.LastProbeReachable == true
                             ? AssetStatusKind.Online
                             : AssetStatusKind.Offline);
@@ -2696,8 +2697,9 @@ namespace OpenNodeDesk
             if (_isLocked || !_protectionEnabled)
                 return;
 
-            // Don't lock while any owned child window is visible
-            if (OwnedWindows.Cast<Window>().Any(w => w.IsVisible))
+            // Don't lock while an owned dialog is visible. A standalone SSH or SFTP window does
+            // not hold the lock off; EnterLock closes it.
+            if (OwnedWindows.Cast<Window>().Any(w => w.IsVisible && w is not (SshWindow or SftpWindow)))
                 return;
 
             // Idle time is measured for the whole session, from the last keyboard or mouse input

@@ -250,6 +250,8 @@ public partial class ServerEditDialog : Window
             SshKeyPath = TxtSshKeyPath.Text.Trim(),
             Owner = TxtOwner.Text.Trim(),
             ExpiresOn = expires,
+            // A map of its own, so the note values below do not write into the existing asset's.
+            CustomNotes = new(Asset?.CustomNotes ?? new(), StringComparer.OrdinalIgnoreCase),
             CustomNote1 = TxtNote1.Text.Trim(),
             CustomNote2 = TxtNote2.Text.Trim(),
             CustomNote3 = TxtNote3.Text.Trim(),

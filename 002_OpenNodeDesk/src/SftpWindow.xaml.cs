@@ -231,6 +231,9 @@ public partial class SftpWindow : Window
 
     private Task NavigateToTypedPath()
     {
+        // Go stays enabled while busy, so no listing starts beside one or a transfer still running.
+        if (_busy)
+            return Task.CompletedTask;
         string target = TxtPath.Text.Trim();
         // A blank or whitespace-only path goes to the root.
         return LoadDirectoryAsync(string.IsNullOrEmpty(target) ? "/" : target);
@@ -238,7 +241,7 @@ public partial class SftpWindow : Window
 
     private async void LstFiles_MouseDoubleClick(object sender, MouseButtonEventArgs e)
     {
-        if (LstFiles.SelectedItem is SftpEntry entry && entry.IsDirectory)
+        if (!_busy && LstFiles.SelectedItem is SftpEntry entry && entry.IsDirectory)
             await LoadDirectoryAsync(Combine(_path, entry.Name));
     }
 

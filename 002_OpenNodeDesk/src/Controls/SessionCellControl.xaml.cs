@@ -42,6 +42,17 @@ public partial class SessionCellControl : UserControl
                 _viewModel = null;
             }
         };
+        Loaded += (_, _) =>
+        {
+            // A cell loaded again with the same data context gets no DataContextChanged, so the
+            // subscription that Unloaded dropped is restored here.
+            if (_viewModel is null && DataContext is SessionItemViewModel vm)
+            {
+                _viewModel = vm;
+                _viewModel.PropertyChanged += Vm_PropertyChanged;
+                UpdateUI();
+            }
+        };
     }
 
     private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)

@@ -353,6 +353,8 @@ public partial class SessionWorkspaceControl : UserControl
                 // Maximized override: in grid mode a maximized cell takes the whole container as 1×1.
                 if (sessionVm.IsMaximized && _layoutMode != SessionLayoutMode.Single)
                 {
+                    // Cells already placed for earlier sessions are removed, so only this one shows.
+                    GridMultiContainer.Children.Clear();
                     GridMultiContainer.RowDefinitions.Clear();
                     GridMultiContainer.ColumnDefinitions.Clear();
                     GridMultiContainer.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
@@ -500,6 +502,9 @@ public partial class SessionWorkspaceControl : UserControl
             s.CloseSession();
         }
         _sessions.Clear();
+        // No session remains, so none stays active and a later disconnect finds nothing to close.
+        _activeSession = null;
+        ActiveSessionChanged?.Invoke(null);
         RebuildGridLayout();
     }
 

@@ -60,7 +60,7 @@ namespace OpenNodeDesk.Services;
 
                 try
                 {
-                    var fields = ParseCsvLine(rawLine);
+                    var fields = ParseCsvLine(rawLine).Select(UnsanitizeFromCsv).ToList();
                     // A row of only separators, such as ",,,", is skipped silently.
                     if (fields.All(string.IsNullOrWhiteSpace))
                     {
@@ -187,6 +187,12 @@ namespace OpenNodeDesk.Services;
             return output;
         }
 
+        /// <summary>
+        /// Undoes SanitizeForCsv's apostrophe, so an exported "'=1+2" imports back as "=1+2".
+        /// </summary>
+        private static string UnsanitizeFromCsv(string field) =>
+            field.Length > 1 && field[0] == '\'' && DangerousFormulaPrefixes.Contains(field[1].ToString()) ? field[1..] : field;
+
         private static string FormatIpPort(string host, int port)
         {
             // A missing host gives an empty cell rather than ":3389".
@@ -269,13 +275,16 @@ namespace OpenNodeDesk.Services;
         {
             // Exact header names are tried first, in argument order. After that comes a
             // case-insensitive substring match, where column order wins over name order. A match
-            // past the end of a short row is skipped, and nothing found gives "".
+            // past the end of a short row is skipped, and nothing found gives "". Any header
+            // found marks the file as headered.
+            bool headerFound = false;
             string FindValue(params string[] possibleNames)
             {
                 foreach (var name in possibleNames)
                 {
                     if (headerMap.TryGetValue(name, out int index) && index < fields.Count)
                     {
+                        headerFound = true;
                         return fields[index];
                     }
                 }
@@ -287,6 +296,7 @@ namespace OpenNodeDesk.Services;
                     {
                         if (headers[i].Contains(name, StringComparison.OrdinalIgnoreCase))
                         {
+                            headerFound = true;
                             if (i < fields.Count)
                             {
                                 return fields[i];
@@ -312,10 +322,10 @@ namespace OpenNodeDesk.Services;
             var protocolStr = FindValue("协议", "Protocol");
             var portStr = FindValue("端口", "Port");
 
-            // With no name column and at least two fields, values that are still empty are taken
-            // by position. The order matches the default export: group, name, address, account,
-            // password, expiry, owner, then notes 1 to 3.
-            if (string.IsNullOrWhiteSpace(nameStr) && fields.Count > 1)
+            // When the first line names no known column and the row has at least two fields, the
+            // values are taken by position. The order matches the default export: group, name,
+            // address, account, password, expiry, owner, then notes 1 to 3.
+            if (!headerFound && fields.Count > 1)
             {
                 if (string.IsNullOrWhiteSpace(groupStr) && fields.Count > 0) groupStr = fields[0];
                 if (string.IsNullOrWhiteSpace(nameStr) && fields.Count > 1) nameStr = fields[1];

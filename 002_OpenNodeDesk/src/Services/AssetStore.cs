@@ -51,6 +51,8 @@ public sealed record AssetStoreData
 public sealed class AssetStore
 {
     private readonly string _filePath;
+    // Set when a file that exists could not be read or parsed, until the next Save keeps it.
+    private bool _loadFailed;
 
     // 默认存放于 %LOCALAPPDATA%\FastRdp\RemoteOps / Stored by default under %LOCALAPPDATA%\FastRdp\RemoteOps.
     public AssetStore(string? filePath = null)
@@ -70,7 +72,7 @@ public sealed class AssetStore
 
     /// <summary>
     /// Any failure while reading or parsing lands in the catch and returns a fresh default data
-    /// set, so callers never see an exception.
+    /// set, so callers never see an exception. The next Save then keeps that file as a backup.
     /// </summary>
     public AssetStoreData Load()
     {
@@ -179,6 +181,7 @@ public sealed class AssetStore
         }
         catch
         {
+            _loadFailed = true;
             return new AssetStoreData();
         }
     }
@@ -199,10 +202,12 @@ public sealed class AssetStore
         var tempPath = _filePath + "." + Guid.NewGuid().ToString("N") + ".tmp";
         File.WriteAllText(tempPath, json);
         // File.Replace needs an existing destination and File.Move fails when one exists, hence
-        // the two paths.
+        // the two paths. After a failed load the old file stays beside the new one, e.g.
+        // assets.json.20261213210000.bak, so defaults saved over it cannot destroy it.
         if (File.Exists(_filePath))
         {
-            File.Replace(tempPath, _filePath, null);
+            File.Replace(tempPath, _filePath, _loadFailed ? $"{_filePath}.{DateTime.Now:yyyyMMddHHmmss}.bak" : null);
+            _loadFailed = false;
             return;
         }
 

@@ -56,6 +56,15 @@ public sealed class AssetCsvServiceTests
     }
 
     [Fact]
+    public void HeaderedFileWithoutNameColumn_TakesNoFieldByPosition()
+    {
+        // An export with the group and name columns left out.
+        var a = Assert.Single(Import("服务器IP和端口,账号,密码\n10.0.0.1:22,root,pw\n"));
+
+        Assert.Equal(("", "10.0.0.1", "10.0.0.1", 22, "root", "pw"), (a.Group, a.Name, a.Host, a.Port, a.Username, a.Password));
+    }
+
+    [Fact]
     public void HostPort_PortColumnWins_AndInvalidPortsFallBackTo3389()
     {
         var assets = Import(
@@ -128,7 +137,7 @@ public sealed class AssetCsvServiceTests
             {
                 Group = "prod", Name = "web, east", Host = "10.0.0.1", Port = 2222, Protocol = "ssh", Username = "root",
                 ExpiresOn = new DateOnly(2030, 1, 31), Owner = "alice",
-                CustomNote1 = "n1", CustomNote2 = "say \"hi\"", CustomNote3 = "n3", CustomNote4 = "n4"
+                CustomNote1 = "n1", CustomNote2 = "say \"hi\"", CustomNote3 = "=1+2", CustomNote4 = "-n4"
             },
             new ServerAsset { Name = "bare", Host = "host2", CustomNote1 = "", CustomNote2 = "", CustomNote3 = "", CustomNote4 = "" }
         ];

@@ -118,6 +118,21 @@ public sealed class AssetStoreTests : IDisposable
     }
 
     [Fact]
+    public void SaveAfterAnUnreadableLoad_KeepsThatFileAsABackup()
+    {
+        const string json = "{ \"Assets\": [ { \"Name\": \"web\", \"Host\": \"h\", \"Port\": \"x\" } ] }";
+        var data = LoadJson(json);
+        var store = new AssetStore(FilePath);
+        Assert.Empty(store.Load().Assets);
+
+        store.Save(data with { Language = "en" });
+        store.Save(data);
+
+        var backup = Assert.Single(Directory.GetFiles(Path.GetDirectoryName(FilePath)!, "assets.json.*.bak"));
+        Assert.Equal(json, File.ReadAllText(backup));
+    }
+
+    [Fact]
     public void MissingEmptyOrCorruptFile_LoadsAsDefaults()
     {
         var defaults = Json(new AssetStoreData());
