@@ -13,7 +13,7 @@ public sealed class StringTableTests
         while (dir is not null && !File.Exists(Path.Combine(dir.FullName, "OpenNodeDesk.sln")))
             dir = dir.Parent;
         Assert.NotNull(dir);
-        return Path.Combine(dir.FullName, "002_OpenNodeDesk", "src");
+        return Path.Combine(dir.FullName, "OpenNodeDesk", "src");
     }
 
     // Interpolated literals such as $"Settings_ProtectionIdle{minutes}" are built keys, added below.
