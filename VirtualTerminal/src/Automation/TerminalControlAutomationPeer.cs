@@ -77,7 +77,7 @@ internal sealed class TerminalControlAutomationPeer : FrameworkElementAutomation
 
     public ITextRangeProvider[] GetSelection()
     {
-        return System.Array.Empty<ITextRangeProvider>();
+        return Array.Empty<ITextRangeProvider>();
     }
 
     public ITextRangeProvider[] GetVisibleRanges()

@@ -106,10 +106,9 @@ internal sealed class TerminalTextRangeProvider : ITextRangeProvider
         if (backward)
         {
             int searchFrom = _end - 1;
-            int allowedLength = rangeLength;
             // Searches backward from the last character of the range; a match must lie wholly
             // inside the range.
-            int index = _text.LastIndexOf(text, searchFrom, allowedLength, comparison);
+            int index = _text.LastIndexOf(text, searchFrom, rangeLength, comparison);
             if (index < 0)
             {
                 return null;
@@ -167,8 +166,7 @@ internal sealed class TerminalTextRangeProvider : ITextRangeProvider
         }
         // Both endpoints move by the same count; the reported count is the start's.
         int moved = MoveEndpointByUnitImpl(ref _start, unit, count, out bool startBoundary);
-        bool endBoundary;
-        MoveEndpointByUnitImpl(ref _end, unit, count, out endBoundary);
+        MoveEndpointByUnitImpl(ref _end, unit, count, out bool endBoundary);
 
         // A document move collapses to an empty range at the start or end, and reports 0 if either
         // endpoint was already there.
@@ -190,16 +188,15 @@ internal sealed class TerminalTextRangeProvider : ITextRangeProvider
         }
 
         int moved;
-        bool boundary;
         if (endpoint == TextPatternRangeEndpoint.Start)
         {
-            moved = MoveEndpointByUnitImpl(ref _start, unit, count, out boundary);
+            moved = MoveEndpointByUnitImpl(ref _start, unit, count, out _);
             // Drag the other endpoint along so start never passes end.
             _end = Math.Max(_end, _start);
         }
         else
         {
-            moved = MoveEndpointByUnitImpl(ref _end, unit, count, out boundary);
+            moved = MoveEndpointByUnitImpl(ref _end, unit, count, out _);
             _start = Math.Min(_start, _end);
         }
         return moved;
@@ -291,13 +288,12 @@ internal sealed class TerminalTextRangeProvider : ITextRangeProvider
                     next = Math.Clamp(endpoint + direction, 0, _text.Length);
                     break;
             }
-            int newEndpoint = next;
-            if (newEndpoint == endpoint)
+            if (next == endpoint)
             {
                 hitBoundary = true;
                 break;
             }
-            endpoint = newEndpoint;
+            endpoint = next;
             moved++;
             remaining--;
         }
