@@ -5,10 +5,7 @@ using Xunit;
 
 namespace OpenNodeDesk.Tests.Program;
 
-/// <summary>
-/// AssetCsvService is what MainWindow's import and export buttons call; CsvAssetService.cs only
-/// holds the result and field-selection records.
-/// </summary>
+/// <summary>AssetCsvService is what MainWindow's import and export buttons call.</summary>
 public sealed class AssetCsvServiceTests
 {
     private static List<ServerAsset> Import(string csv)
