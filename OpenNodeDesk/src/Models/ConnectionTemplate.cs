@@ -18,8 +18,8 @@ public sealed record ConnectionTemplate
     /// The defaults pair RDP with port 3389. A template set to "ssh" needs its own Port, since this
     /// default stays 3389.
     /// </summary>
-    public string Protocol { get; init; } = "rdp"; // "rdp" or "ssh"
-    public int Port { get; init; } = 3389;
+    public string Protocol { get; init; } = ProtocolKeys.Rdp; // "rdp" or "ssh"
+    public int Port { get; init; } = ProtocolKeys.RdpDefaultPort;
     public string Username { get; init; } = "";
 
     /// <summary>Not persisted to disk; kept only for the current app session.</summary>
@@ -33,7 +33,7 @@ public sealed record ConnectionTemplate
     // RDP Settings
     public int RdpWidth { get; init; } = 1600;
     public int RdpHeight { get; init; } = 900;
-    public int RdpColorDepth { get; init; } = 32;
+    public int RdpColorDepth { get; init; } = ProtocolKeys.DefaultColorDepth;
     public string RdpGateway { get; init; } = "";
     public bool RedirectDrives { get; init; } = true;
     public bool RedirectAudio { get; init; } = true;

@@ -14,8 +14,8 @@ public sealed record ServerAsset
     /// <summary>
     /// The default port matches the default rdp protocol; changing Protocol does not adjust it.
     /// </summary>
-    public int Port { get; init; } = 3389;
-    public string Protocol { get; init; } = "rdp"; // rdp | ssh | vnc
+    public int Port { get; init; } = ProtocolKeys.RdpDefaultPort;
+    public string Protocol { get; init; } = ProtocolKeys.Rdp; // rdp | ssh | vnc
     public Guid? TemplateId { get; init; }
     public string Username { get; init; } = "";
 

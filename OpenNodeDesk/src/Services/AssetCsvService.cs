@@ -7,7 +7,7 @@ namespace OpenNodeDesk.Services;
 
     /// <summary>
     /// 资产 CSV 导入/导出服务。
-    /// 补充：自动智能匹配并解析”分组、名称、IP 和端口、账号、密码、到期时间、负责人、备注1-4”全量字段。
+    /// 自动智能匹配并解析”分组、名称、IP 和端口、账号、密码、到期时间、负责人、备注1-4”全量字段。
     /// </summary>
     public static class AssetCsvService
     {
@@ -397,7 +397,7 @@ namespace OpenNodeDesk.Services;
             }
 
             // The protocol is stored lowercase, and "rdp" is used when none is given.
-            var protocol = !string.IsNullOrWhiteSpace(protocolStr) ? protocolStr.ToLowerInvariant() : "rdp";
+            var protocol = !string.IsNullOrWhiteSpace(protocolStr) ? protocolStr.ToLowerInvariant() : ProtocolKeys.Rdp;
 
             return new ServerAsset
             {
@@ -421,7 +421,7 @@ namespace OpenNodeDesk.Services;
         {
             host = "";
             // Port 3389 is the default when no valid port follows the host.
-            port = 3389;
+            port = ProtocolKeys.RdpDefaultPort;
             if (string.IsNullOrWhiteSpace(ipPortRaw)) return;
 
             var raw = ipPortRaw.Trim();

@@ -32,7 +32,7 @@ public static class VncLauncher
     private static readonly string[] PathExecutableNames = { "tvnviewer.exe", "vncviewer.exe" };
 
     /// <summary>协议默认端口。</summary>
-    public const int DefaultPort = 5900;
+    public const int DefaultPort = ProtocolKeys.VncDefaultPort;
 
     /// <summary>
     /// 解析本地 viewer。
@@ -177,8 +177,7 @@ public static class VncLauncher
             UseShellExecute = true,
         };
         foreach (var arg in arguments) psi.ArgumentList.Add(arg);
-        var process = Process.Start(psi);
-        return process!;
+        return Process.Start(psi)!;
     }
 
     private static bool IsPasswordSwitch(string token)
