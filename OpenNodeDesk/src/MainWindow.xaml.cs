@@ -379,9 +379,9 @@ namespace OpenNodeDesk
                     // A new recovery hash is created only together with a new passphrase. The
                     // recovery code is normalized before hashing, and VerifyRecovery is given the
                     // raw input on the lock screen.
-                    var (rs, rh) = ProtectionHasher.Create(ProtectionHasher.NormalizeRecoveryCode(SettingsView.RecoveryCode));
-                    recoverySalt = rs;
-                    recoveryHash = rh;
+                    var (newRecoverySalt, newRecoveryHash) = ProtectionHasher.Create(ProtectionHasher.NormalizeRecoveryCode(SettingsView.RecoveryCode));
+                    recoverySalt = newRecoverySalt;
+                    recoveryHash = newRecoveryHash;
                 }
 
                 // The in-memory flags are updated before the store is written and before the idle
@@ -1992,16 +1992,16 @@ namespace OpenNodeDesk
         /// </summary>
         private void BtnResetResolution_Click(object sender, RoutedEventArgs e)
         {
-            var (wt, ht) = SizeTargets;
-            if (wt == TxtSshWidth)
+            var (widthBox, heightBox) = SizeTargets;
+            if (widthBox == TxtSshWidth)
             {
-                wt.Text = "1000";
-                ht.Text = "640";
+                widthBox.Text = SshWindow.DefaultWidth.ToString();
+                heightBox.Text = SshWindow.DefaultHeight.ToString();
                 return;
             }
 
-            wt.Text = "1920";
-            ht.Text = "1080";
+            widthBox.Text = "1920";
+            heightBox.Text = "1080";
         }
 
         private void BtnScreen14_Click(object sender, RoutedEventArgs e)
@@ -2010,47 +2010,47 @@ namespace OpenNodeDesk
             // integer division. For a 1920×1080 screen: 1/4 gives 960×540, 1/6 gives 640×540, 1/9
             // gives 640×360, the horizontal split gives 960×1080, and the vertical split gives
             // 1920×540.
-            int sw = (int)SystemParameters.PrimaryScreenWidth;
-            int sh = (int)SystemParameters.PrimaryScreenHeight;
-            var (wt, ht) = SizeTargets;
-            wt.Text = (sw / 2).ToString();
-            ht.Text = (sh / 2).ToString();
+            int screenWidth = (int)SystemParameters.PrimaryScreenWidth;
+            int screenHeight = (int)SystemParameters.PrimaryScreenHeight;
+            var (widthBox, heightBox) = SizeTargets;
+            widthBox.Text = (screenWidth / 2).ToString();
+            heightBox.Text = (screenHeight / 2).ToString();
         }
 
         private void BtnScreen16_Click(object sender, RoutedEventArgs e)
         {
-            int sw = (int)SystemParameters.PrimaryScreenWidth;
-            int sh = (int)SystemParameters.PrimaryScreenHeight;
-            var (wt, ht) = SizeTargets;
-            wt.Text = (sw / 3).ToString();
-            ht.Text = (sh / 2).ToString();
+            int screenWidth = (int)SystemParameters.PrimaryScreenWidth;
+            int screenHeight = (int)SystemParameters.PrimaryScreenHeight;
+            var (widthBox, heightBox) = SizeTargets;
+            widthBox.Text = (screenWidth / 3).ToString();
+            heightBox.Text = (screenHeight / 2).ToString();
         }
 
         private void BtnScreen19_Click(object sender, RoutedEventArgs e)
         {
-            int sw = (int)SystemParameters.PrimaryScreenWidth;
-            int sh = (int)SystemParameters.PrimaryScreenHeight;
-            var (wt, ht) = SizeTargets;
-            wt.Text = (sw / 3).ToString();
-            ht.Text = (sh / 3).ToString();
+            int screenWidth = (int)SystemParameters.PrimaryScreenWidth;
+            int screenHeight = (int)SystemParameters.PrimaryScreenHeight;
+            var (widthBox, heightBox) = SizeTargets;
+            widthBox.Text = (screenWidth / 3).ToString();
+            heightBox.Text = (screenHeight / 3).ToString();
         }
 
         private void BtnSplitH_Click(object sender, RoutedEventArgs e)
         {
-            int sw = (int)SystemParameters.PrimaryScreenWidth;
-            int sh = (int)SystemParameters.PrimaryScreenHeight;
-            var (wt, ht) = SizeTargets;
-            wt.Text = (sw / 2).ToString();
-            ht.Text = sh.ToString();
+            int screenWidth = (int)SystemParameters.PrimaryScreenWidth;
+            int screenHeight = (int)SystemParameters.PrimaryScreenHeight;
+            var (widthBox, heightBox) = SizeTargets;
+            widthBox.Text = (screenWidth / 2).ToString();
+            heightBox.Text = screenHeight.ToString();
         }
 
         private void BtnSplitV_Click(object sender, RoutedEventArgs e)
         {
-            int sw = (int)SystemParameters.PrimaryScreenWidth;
-            int sh = (int)SystemParameters.PrimaryScreenHeight;
-            var (wt, ht) = SizeTargets;
-            wt.Text = sw.ToString();
-            ht.Text = (sh / 2).ToString();
+            int screenWidth = (int)SystemParameters.PrimaryScreenWidth;
+            int screenHeight = (int)SystemParameters.PrimaryScreenHeight;
+            var (widthBox, heightBox) = SizeTargets;
+            widthBox.Text = screenWidth.ToString();
+            heightBox.Text = (screenHeight / 2).ToString();
         }
 
         private void BtnSaveSettings_Click(object sender, RoutedEventArgs e)
@@ -2283,7 +2283,7 @@ namespace OpenNodeDesk
 
             // The colour depth defaults to 32 when the combo box has no selection or its Tag is
             // not a number.
-            int depth = 32;
+            int depth = ProtocolKeys.DefaultColorDepth;
             if (CmbColorDepth.SelectedItem is ComboBoxItem cbi && int.TryParse(cbi.Tag?.ToString(), out int d))
                 depth = d;
 
@@ -2608,8 +2608,8 @@ namespace OpenNodeDesk
                 ApplyInspectorProtocolVisibility();
                 TxtWidth.Text = asset.Model.RdpWidth?.ToString() ?? "1920";
                 TxtHeight.Text = asset.Model.RdpHeight?.ToString() ?? "1080";
-                TxtSshWidth.Text = asset.Model.SshWindowWidth?.ToString() ?? "1000";
-                TxtSshHeight.Text = asset.Model.SshWindowHeight?.ToString() ?? "640";
+                TxtSshWidth.Text = asset.Model.SshWindowWidth?.ToString() ?? SshWindow.DefaultWidth.ToString();
+                TxtSshHeight.Text = asset.Model.SshWindowHeight?.ToString() ?? SshWindow.DefaultHeight.ToString();
 
                 if (asset.Model.ExpiresOn.HasValue)
                 {
