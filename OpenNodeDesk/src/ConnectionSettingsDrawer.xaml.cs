@@ -178,7 +178,7 @@ public partial class ConnectionSettingsDrawer : UserControl
         TxtProtocolTag.Text = asset.Protocol.ToUpperInvariant();
 
         // Template
-        if (asset.TemplateId is Guid tid)
+        if (asset.TemplateId is Guid)
         {
             var idx = _templates.ToList().FindIndex(t => t.Id == asset.TemplateId);
             if (idx >= 0)
@@ -222,7 +222,7 @@ public partial class ConnectionSettingsDrawer : UserControl
         }
 
         // Color depth: the asset's own, then the template's, then 32.
-        var colorDepth = asset.RdpColorDepth ?? _currentTemplate?.RdpColorDepth ?? 32;
+        var colorDepth = asset.RdpColorDepth ?? _currentTemplate?.RdpColorDepth ?? ProtocolKeys.DefaultColorDepth;
         CmbColorDepth.SelectedItem = CmbColorDepth.Items.Cast<ComboBoxItem>()
             .FirstOrDefault(i => i.Tag?.ToString() == colorDepth.ToString())
             ?? CmbColorDepth.Items[4]; // default 32
@@ -245,8 +245,8 @@ public partial class ConnectionSettingsDrawer : UserControl
             // Each dimension falls back on its own: first the asset, then the template found
             // above, then 1000 × 640. _currentTemplate is non-null here only when the asset's
             // template id matched an entry.
-            TxtSshWidth.Text  = (asset.SshWindowWidth  ?? _currentTemplate?.SshWindowWidth  ?? 1000).ToString();
-            TxtSshHeight.Text = (asset.SshWindowHeight ?? _currentTemplate?.SshWindowHeight ?? 640).ToString();
+            TxtSshWidth.Text  = (asset.SshWindowWidth  ?? _currentTemplate?.SshWindowWidth  ?? SshWindow.DefaultWidth).ToString();
+            TxtSshHeight.Text = (asset.SshWindowHeight ?? _currentTemplate?.SshWindowHeight ?? SshWindow.DefaultHeight).ToString();
         }
         else if (asset.Protocol.Equals("vnc", StringComparison.OrdinalIgnoreCase))
         {
@@ -429,7 +429,7 @@ public partial class ConnectionSettingsDrawer : UserControl
                 return (depth, ParamSource.Template);
         }
         
-        return (32, ParamSource.Fallback);
+        return (ProtocolKeys.DefaultColorDepth, ParamSource.Fallback);
     }
     
     /// <summary>
@@ -607,7 +607,7 @@ public partial class ConnectionSettingsDrawer : UserControl
             // Gather updated values
             var resW = int.TryParse(TxtWidth.Text, out var w) ? w : 1920;
             var resH = int.TryParse(TxtHeight.Text, out var h) ? h : 1080;
-            var colorDepth = 32;
+            var colorDepth = ProtocolKeys.DefaultColorDepth;
             if (CmbColorDepth.SelectedItem is ComboBoxItem cdItem &&
                 int.TryParse(cdItem.Tag?.ToString(), out var cd))
                 colorDepth = cd;
@@ -628,7 +628,7 @@ public partial class ConnectionSettingsDrawer : UserControl
                 TemplateId = _currentTemplate?.Id,
                 RdpWidth = isFit ? null : resW,
                 RdpHeight = isFit ? null : resH,
-                RdpColorDepth = OwnOrInherited(_currentAsset.RdpColorDepth, colorDepth, _currentTemplate?.RdpColorDepth ?? 32),
+                RdpColorDepth = OwnOrInherited(_currentAsset.RdpColorDepth, colorDepth, _currentTemplate?.RdpColorDepth ?? ProtocolKeys.DefaultColorDepth),
                 // SSH 窗口分辨率：null = 继承模板
                 SshWindowWidth  = isSsh ? ParsePositiveInt(TxtSshWidth.Text)  : _currentAsset.SshWindowWidth,
                 SshWindowHeight = isSsh ? ParsePositiveInt(TxtSshHeight.Text) : _currentAsset.SshWindowHeight,
@@ -682,7 +682,7 @@ public partial class ConnectionSettingsDrawer : UserControl
     {
         var resW = int.TryParse(TxtWidth.Text, out var w) ? w : 1920;
         var resH = int.TryParse(TxtHeight.Text, out var h) ? h : 1080;
-        var colorDepth = 32;
+        var colorDepth = ProtocolKeys.DefaultColorDepth;
         if (CmbColorDepth.SelectedItem is ComboBoxItem cdItem &&
             int.TryParse(cdItem.Tag?.ToString(), out var cd))
             colorDepth = cd;
@@ -696,15 +696,15 @@ public partial class ConnectionSettingsDrawer : UserControl
                 ? L10n.Format("Drawer_TemplateNameSuffix", _currentAsset.Name)
                 : L10n["Drawer_NewTemplate"],
             Protocol = _currentAsset?.Protocol ?? "rdp",
-            Port = _currentAsset?.Port ?? 3389,
+            Port = _currentAsset?.Port ?? ProtocolKeys.RdpDefaultPort,
             Username = _currentAsset?.Username ?? string.Empty,
             RdpWidth = resW,
             RdpHeight = resH,
             RdpColorDepth = colorDepth,
             RdpGateway = TxtRdpGateway.Text,
             // SSH 模板窗口分辨率始终存储（用作默认值）；RDP 模板忽略此字段
-            SshWindowWidth  = ParsePositiveInt(TxtSshWidth.Text)  ?? 1000,
-            SshWindowHeight = ParsePositiveInt(TxtSshHeight.Text) ?? 640,
+            SshWindowWidth  = ParsePositiveInt(TxtSshWidth.Text)  ?? SshWindow.DefaultWidth,
+            SshWindowHeight = ParsePositiveInt(TxtSshHeight.Text) ?? SshWindow.DefaultHeight,
             RedirectDrives = ChkDriveMap.IsChecked ?? false,
             RedirectAudio = ChkAudio.IsChecked ?? true,
             RedirectClipboard = ChkClipboard.IsChecked ?? true,

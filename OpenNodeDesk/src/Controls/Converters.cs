@@ -12,9 +12,9 @@ public class TabBgConverter : IValueConverter
     {
         // Only a boxed true selects the translucent accent. False, null or any non-bool value gets
         // the surface background.
-        if (value is bool b && b == true)
+        if (value is true)
         {
-            return (Brush)new SolidColorBrush((Color)ColorConverter.ConvertFromString("#0969DA"))
+            return new SolidColorBrush((Color)ColorConverter.ConvertFromString("#0969DA"))
             {
                 Opacity = 0.15
             };

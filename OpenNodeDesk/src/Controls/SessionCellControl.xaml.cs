@@ -91,7 +91,7 @@ public partial class SessionCellControl : UserControl
         IndicatorStatus.Fill = _viewModel.StatusKind switch
         {
             SessionStatusKind.Connected => (Brush)FindResource("Success"),
-            SessionStatusKind.Disconnected or SessionStatusKind.Error => (Brush)FindResource("Danger"),
+            SessionStatusKind.Disconnected or SessionStatusKind.Failed => (Brush)FindResource("Danger"),
             _ => (Brush)FindResource("Warning")
         };
 

@@ -153,7 +153,7 @@ public partial class SessionWorkspaceControl : UserControl
         {
             try
             {
-                RdpLauncher.Launch(vm.Asset, out var launchedVia, template, password);
+                RdpLauncher.Launch(vm.Asset, out _, template, password);
                 vm.SetStatus(SessionStatusKind.Connected);
             }
             catch (Exception ex)
@@ -170,7 +170,7 @@ public partial class SessionWorkspaceControl : UserControl
         // if mstsc cannot be started.
         vm.SetStatus(SessionStatusKind.Connected);
 
-        var grid = new Border
+        var border = new Border
         {
             Background = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#252526")!),
             Child = stack
@@ -181,13 +181,13 @@ public partial class SessionWorkspaceControl : UserControl
         // Loaded fires again each time the element re-enters a visual tree, for instance after a
         // layout rebuild re-hosts it. The flag keeps mstsc from being launched on every rebuild;
         // later launches need the button.
-        grid.Loaded += (_, _) =>
+        border.Loaded += (_, _) =>
         {
             if (launchStarted) return;
             launchStarted = true;
             Launch();
         };
-        return grid;
+        return border;
     }
 
     private FrameworkElement CreateVncPlaceholderView(SessionItemViewModel vm, string? password)
@@ -265,7 +265,7 @@ public partial class SessionWorkspaceControl : UserControl
         launchBtn.Click += (s, e) => Launch();
         stack.Children.Add(launchBtn);
 
-        var grid = new Border
+        var border = new Border
         {
             Background = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#252526")!),
             Child = stack
@@ -274,13 +274,13 @@ public partial class SessionWorkspaceControl : UserControl
         var vncLaunchStarted = false;
         // Same one-shot guard as the RDP view, so the external viewer starts only on the first
         // load.
-        grid.Loaded += (_, _) =>
+        border.Loaded += (_, _) =>
         {
             if (vncLaunchStarted) return;
             vncLaunchStarted = true;
             Launch();
         };
-        return grid;
+        return border;
     }
 
     public void SetActiveSession(SessionItemViewModel? session)

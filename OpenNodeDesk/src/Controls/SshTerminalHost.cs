@@ -7,7 +7,6 @@ using System.Windows.Media;
 using OpenNodeDesk.Models;
 using OpenNodeDesk.Services;
 using VirtualTerminal;
-using VirtualTerminal.Interfaces;
 using Renci.SshNet;
 
 namespace OpenNodeDesk.Controls;
@@ -156,14 +155,14 @@ public sealed class SshTerminalHost : Border
                 _session = session;
                 _jumpConnection = hop;
 
-                _terminal.Terminal.Session = (ITerminalSession)session;
+                _terminal.Terminal.Session = session;
                 _terminal.SetStatus(L10n["Status_Connected"]);
                 _messageBar.Visibility = Visibility.Collapsed;
                 _terminal.FocusTerminal();
 
                 // The handler updates UI elements, so it is marshalled through the dispatcher
                 // instead of running on whatever thread raises the event.
-                session.Disconnected += (s2, e2) => _terminal.Dispatcher.BeginInvoke(new Action(() =>
+                session.Disconnected += (_, _) => _terminal.Dispatcher.BeginInvoke(new Action(() =>
                 {
                     ShowMessage(L10n["Term_Disconnected"]);
                     _terminal.SetStatus(L10n["Status_Disconnected"]);

@@ -8,7 +8,5 @@ public enum SessionStatusKind
     Connecting,
     Connected,
     Disconnected,
-    Failed,
-    // The session cell reads Failed under this name.
-    Error = Failed
+    Failed
 }
