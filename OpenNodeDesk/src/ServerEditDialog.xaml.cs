@@ -86,11 +86,11 @@ public partial class ServerEditDialog : Window
         // it.
         if (existing?.TemplateId is { } tplId)
         {
-            foreach (var it in CmbTemplate.Items)
+            foreach (var item in CmbTemplate.Items)
             {
-                if (it is ComboBoxItem cbiT && cbiT.Tag is Guid gid && gid == tplId)
+                if (item is ComboBoxItem cbi && cbi.Tag is Guid gid && gid == tplId)
                 {
-                    CmbTemplate.SelectedItem = cbiT;
+                    CmbTemplate.SelectedItem = cbi;
                     break;
                 }
             }
@@ -187,9 +187,9 @@ public partial class ServerEditDialog : Window
         // in XAML before the later named elements are assigned.
         if (PanelServerSshFields == null || TxtPort == null)
             return;
-        var selKey = (CmbProtocol.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "rdp";
-        var isSsh = selKey.Equals("ssh", StringComparison.OrdinalIgnoreCase);
-        var isVnc = selKey.Equals("vnc", StringComparison.OrdinalIgnoreCase);
+        var selKey = (CmbProtocol.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? ProtocolKeys.Rdp;
+        var isSsh = selKey.Equals(ProtocolKeys.Ssh, StringComparison.OrdinalIgnoreCase);
+        var isVnc = selKey.Equals(ProtocolKeys.Vnc, StringComparison.OrdinalIgnoreCase);
 
         PanelServerSshFields.Visibility = isSsh ? Visibility.Visible : Visibility.Collapsed;
         // The redirect options are shown only for rdp, or for any value that is neither ssh nor
@@ -199,8 +199,8 @@ public partial class ServerEditDialog : Window
         var p = TxtPort.Text.Trim();
         // The port is replaced only when it is empty or one of the three defaults, so a custom
         // port survives a protocol switch: 3389 becomes 22 on switching to ssh, but 2222 stays.
-        if (p.Length == 0 || p == "3389" || p == "22" || p == "5900")
-            TxtPort.Text = isSsh ? "22" : isVnc ? "5900" : "3389";
+        if (p.Length == 0 || p == ProtocolKeys.RdpDefaultPort.ToString() || p == ProtocolKeys.SshDefaultPort.ToString() || p == ProtocolKeys.VncDefaultPort.ToString())
+            TxtPort.Text = isSsh ? ProtocolKeys.SshDefaultPort.ToString() : isVnc ? ProtocolKeys.VncDefaultPort.ToString() : ProtocolKeys.RdpDefaultPort.ToString();
     }
 
     private void BtnBrowseKey_Click(object sender, RoutedEventArgs e)
@@ -235,7 +235,7 @@ public partial class ServerEditDialog : Window
         if (DpExpiresOn.SelectedDate is { } ed)
             expires = DateOnly.FromDateTime(ed);
 
-        var protocol = (CmbProtocol.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "rdp";
+        var protocol = (CmbProtocol.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? ProtocolKeys.Rdp;
 
         // The with-expression keeps every member the dialog does not set, such as the Id, from the
         // existing asset.
