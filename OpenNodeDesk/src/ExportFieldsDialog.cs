@@ -4,7 +4,7 @@ using OpenNodeDesk.Services;
 namespace OpenNodeDesk;
 
 /// <summary>
-/// [I18N] 导出字段选择对话框的本地化资源 Key。
+/// 导出字段选择对话框的本地化资源 Key。
 /// </summary>
 public partial class ExportFieldsDialog
 {

@@ -44,7 +44,7 @@ public class SyncPreviewItemViewModel : INotifyPropertyChanged
 }
 
 /// <summary>
-/// [I18N] FastRDP 同步对话框的本地化资源 Key。
+/// FastRDP 同步对话框的本地化资源 Key。
 /// </summary>
 public partial class FastRdpSyncDialog
 {
@@ -75,7 +75,7 @@ public partial class FastRdpSyncDialog : Window
     /// </summary>
     public List<ServerAsset> SyncedAssets { get; private set; } = new List<ServerAsset>();
 
-    private static OpenNodeDesk.Services.LocalizationManager L10n => OpenNodeDesk.Services.LocalizationManager.Instance;
+    private static LocalizationManager L10n => LocalizationManager.Instance;
 
     public string ApiUrl => TxtBaseUrl.Text.Trim();
 
@@ -195,7 +195,7 @@ public partial class ImportConflictDialog : Window
         InitializeComponent();
         // The placeholders in the hint are filled in this order: ip:port, existing name, imported
         // name.
-        TxtHint.Text = OpenNodeDesk.Services.LocalizationManager.Instance.Format(ResHint, ipPort, existingName, importedName);
+        TxtHint.Text = LocalizationManager.Instance.Format(ResHint, ipPort, existingName, importedName);
     }
 
     private void BtnSkip_Click(object sender, RoutedEventArgs e)

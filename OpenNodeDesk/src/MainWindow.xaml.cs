@@ -570,7 +570,7 @@ namespace OpenNodeDesk
             DetailsFooter.Visibility = collapsed ? Visibility.Collapsed : Visibility.Visible;
             TxtDetailsTitle.Visibility = collapsed ? Visibility.Collapsed : Visibility.Visible;
             BtnToggleDetails.Content = collapsed ? "◀" : L10n["Btn_Collapse"];
-            BtnToggleDetails.HorizontalAlignment = collapsed ? System.Windows.HorizontalAlignment.Center : System.Windows.HorizontalAlignment.Right;
+            BtnToggleDetails.HorizontalAlignment = collapsed ? HorizontalAlignment.Center : HorizontalAlignment.Right;
         }
 
         private void BtnToggleLeftNav_Click(object sender, RoutedEventArgs e)
@@ -611,7 +611,7 @@ namespace OpenNodeDesk
             if (collapsed)
                 PanelNavGroups.Visibility = Visibility.Collapsed;
 
-            var horizontal = collapsed ? System.Windows.HorizontalAlignment.Center : System.Windows.HorizontalAlignment.Left;
+            var horizontal = collapsed ? HorizontalAlignment.Center : HorizontalAlignment.Left;
             var padding = collapsed ? new Thickness(0, 14, 0, 14) : new Thickness(14, 14, 14, 14);
 
             foreach (var button in new[] { NavBtnAssets, NavBtnSessions, NavBtnFavorites, NavBtnRecent, NavBtnTemplates, NavBtnHelp, NavBtnSettings })
@@ -621,15 +621,15 @@ namespace OpenNodeDesk
             }
 
             NavBtnGroups.HorizontalContentAlignment = collapsed
-                ? System.Windows.HorizontalAlignment.Center
-                : System.Windows.HorizontalAlignment.Stretch;
+                ? HorizontalAlignment.Center
+                : HorizontalAlignment.Stretch;
             NavBtnGroups.Padding = padding;
 
             TxtLeftNavGlyphCollapse.Visibility = textVisibility;
             TxtLeftNavGlyphExpand.Visibility = collapsed ? Visibility.Visible : Visibility.Collapsed;
             BtnToggleLeftNav.HorizontalAlignment = collapsed
-                ? System.Windows.HorizontalAlignment.Center
-                : System.Windows.HorizontalAlignment.Right;
+                ? HorizontalAlignment.Center
+                : HorizontalAlignment.Right;
             BtnToggleLeftNav.ToolTip = L10n[collapsed ? "Tip_ExpandLeftNav" : "Tip_CollapseLeftNav"];
         }
 
@@ -942,7 +942,7 @@ namespace OpenNodeDesk
             PersistAssetListPreferences();
         }
 
-        private void CmbListFontSize_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        private void CmbListFontSize_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (_suppressColumnSettingsEvents)
                 return;
@@ -1425,7 +1425,7 @@ namespace OpenNodeDesk
                     BorderThickness = new Thickness(1),
                     FontWeight = active ? FontWeights.Bold : FontWeights.Normal,
                     FontSize = active ? 14 : 12,
-                    Cursor = System.Windows.Input.Cursors.Hand,
+                    Cursor = Cursors.Hand,
                     Tag = tag,
                 };
                 btn.Click += GroupBadge_Click;
@@ -1469,7 +1469,7 @@ namespace OpenNodeDesk
                     Foreground = active ? (Brush)Application.Current.Resources["Primary"] : fg,
                     FontWeight = active ? FontWeights.SemiBold : FontWeights.Normal,
                     FontSize = 12,
-                    Cursor = System.Windows.Input.Cursors.Hand,
+                    Cursor = Cursors.Hand,
                 };
                 btn.Click += NavGroupItem_Click;
                 return btn;
@@ -1530,9 +1530,9 @@ namespace OpenNodeDesk
             ApplyFilter();
         }
 
-        private void TxtSearchKeyword_KeyUp(object sender, System.Windows.Input.KeyEventArgs e)
+        private void TxtSearchKeyword_KeyUp(object sender, KeyEventArgs e)
         {
-            if (e.Key == System.Windows.Input.Key.Return)
+            if (e.Key == Key.Return)
                 BtnSearch_Click(sender, e);
         }
 
@@ -2845,9 +2845,9 @@ namespace OpenNodeDesk
 
         private void BtnUnlock_Click(object sender, RoutedEventArgs e) => TryUnlock();
 
-        private void PwdUnlock_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+        private void PwdUnlock_KeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == System.Windows.Input.Key.Return)
+            if (e.Key == Key.Return)
             {
                 TryUnlock();
                 e.Handled = true;
@@ -2921,9 +2921,9 @@ namespace OpenNodeDesk
 
         private void BtnResetPassphrase_Click(object sender, RoutedEventArgs e) => TryResetPassphrase();
 
-        private void TxtRecoveryInput_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+        private void TxtRecoveryInput_KeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key != System.Windows.Input.Key.Return)
+            if (e.Key != Key.Return)
                 return;
 
             TryResetPassphrase();

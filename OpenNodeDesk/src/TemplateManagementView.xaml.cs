@@ -43,8 +43,8 @@ public partial class TemplateManagementView : UserControl
     private bool _uiReady;
     private static LocalizationManager L10n => LocalizationManager.Instance;
 
-    public event System.Action? DataChanged;
-    public event System.Action? CloseRequested;
+    public event Action? DataChanged;
+    public event Action? CloseRequested;
 
     public TemplateManagementView() : this(new AssetStore(null)) { }
 
@@ -114,9 +114,9 @@ public partial class TemplateManagementView : UserControl
     /// Counts assets per template Id. Templates no asset refers to get no entry, so callers default
     /// them to 0. For example, assets tagged A, A, B and one untagged give {A: 2, B: 1}.
     /// </summary>
-    private Dictionary<System.Guid, int> CalculateUsageCount()
+    private Dictionary<Guid, int> CalculateUsageCount()
     {
-        var usage = new Dictionary<System.Guid, int>();
+        var usage = new Dictionary<Guid, int>();
         foreach (var asset in _data.Assets)
         {
             if (asset.TemplateId.HasValue)
@@ -204,7 +204,7 @@ public partial class TemplateManagementView : UserControl
         // "Web" becomes "Web - " plus the localized copy word. Cancelling the dialog adds nothing.
         var copy = item.Template with
         {
-            Id = System.Guid.NewGuid(),
+            Id = Guid.NewGuid(),
             Name = item.Template.Name + " - " + (L10n["TmplMgmt_Copy"] ?? "副本")
         };
 

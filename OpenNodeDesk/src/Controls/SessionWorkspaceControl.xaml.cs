@@ -415,7 +415,7 @@ public partial class SessionWorkspaceControl : UserControl
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(6),
             Margin = new Thickness(6),
-            Cursor = System.Windows.Input.Cursors.Hand
+            Cursor = Cursors.Hand
         };
 
         var stack = new StackPanel

@@ -387,7 +387,7 @@ namespace OpenNodeDesk.Controls
             // A fresh code is generated on every save that carries a new password, so it replaces
             // any code shown earlier.
             RecoveryCode = ProtectionHasher.GenerateRecoveryCode();
-            try { System.Windows.Clipboard.SetText(RecoveryCode); }
+            try { Clipboard.SetText(RecoveryCode); }
             catch { /* clipboard is user convenience; the message box still shows the code */ }
 
             MessageBox.Show(Window.GetWindow(this),

@@ -24,10 +24,10 @@ public class SessionItemViewModel : INotifyPropertyChanged
     /// This is a new Id per view model, separate from the asset, so two sessions of the same asset
     /// can be told apart.
     /// </summary>
-    public System.Guid Id { get; } = System.Guid.NewGuid();
-    public OpenNodeDesk.Models.ServerAsset Asset { get; }
+    public Guid Id { get; } = Guid.NewGuid();
+    public ServerAsset Asset { get; }
 
-    public SessionItemViewModel(OpenNodeDesk.Models.ServerAsset asset)
+    public SessionItemViewModel(ServerAsset asset)
     {
         Asset = asset;
     }
