@@ -233,7 +233,7 @@ public partial class ConnectionSettingsDrawer : UserControl
         ChkClipboard.IsChecked = asset.RedirectClipboard ?? _currentTemplate?.RedirectClipboard ?? true;
 
         // Protocol visibility
-        if (asset.Protocol.Equals("ssh", StringComparison.OrdinalIgnoreCase))
+        if (asset.Protocol.Equals(ProtocolKeys.Ssh, StringComparison.OrdinalIgnoreCase))
         {
             PanelRdpOnly.Visibility = Visibility.Collapsed;
             PanelSshWindowOnly.Visibility = Visibility.Visible;
@@ -248,7 +248,7 @@ public partial class ConnectionSettingsDrawer : UserControl
             TxtSshWidth.Text  = (asset.SshWindowWidth  ?? _currentTemplate?.SshWindowWidth  ?? SshWindow.DefaultWidth).ToString();
             TxtSshHeight.Text = (asset.SshWindowHeight ?? _currentTemplate?.SshWindowHeight ?? SshWindow.DefaultHeight).ToString();
         }
-        else if (asset.Protocol.Equals("vnc", StringComparison.OrdinalIgnoreCase))
+        else if (asset.Protocol.Equals(ProtocolKeys.Vnc, StringComparison.OrdinalIgnoreCase))
         {
             PanelRdpOnly.Visibility = Visibility.Collapsed;
             PanelSshWindowOnly.Visibility = Visibility.Collapsed;
@@ -300,7 +300,7 @@ public partial class ConnectionSettingsDrawer : UserControl
         ChkAudio.IsChecked = template.RedirectAudio;
         ChkClipboard.IsChecked = template.RedirectClipboard;
 
-        if (template.Protocol.Equals("ssh", StringComparison.OrdinalIgnoreCase))
+        if (template.Protocol.Equals(ProtocolKeys.Ssh, StringComparison.OrdinalIgnoreCase))
         {
             PanelRdpOnly.Visibility        = Visibility.Collapsed;
             PanelSshWindowOnly.Visibility  = Visibility.Visible;
@@ -312,7 +312,7 @@ public partial class ConnectionSettingsDrawer : UserControl
             TxtSshWidth.Text    = template.SshWindowWidth.ToString();
             TxtSshHeight.Text   = template.SshWindowHeight.ToString();
         }
-        else if (template.Protocol.Equals("vnc", StringComparison.OrdinalIgnoreCase))
+        else if (template.Protocol.Equals(ProtocolKeys.Vnc, StringComparison.OrdinalIgnoreCase))
         {
             PanelRdpOnly.Visibility        = Visibility.Collapsed;
             PanelSshWindowOnly.Visibility  = Visibility.Collapsed;
@@ -346,10 +346,10 @@ public partial class ConnectionSettingsDrawer : UserControl
         
         // The preview appears only when the protocol is exactly "rdp", ignoring case. VNC, SSH and
         // any other protocol hide it, even though other protocols get the RDP panels in BindAsset.
-        var protocol = _currentAsset?.Protocol ?? _boundTemplate?.Protocol ?? "rdp";
+        var protocol = _currentAsset?.Protocol ?? _boundTemplate?.Protocol ?? ProtocolKeys.Rdp;
         
         // 仅在 RDP 模式下显示
-        if (!protocol.Equals("rdp", StringComparison.OrdinalIgnoreCase))
+        if (!protocol.Equals(ProtocolKeys.Rdp, StringComparison.OrdinalIgnoreCase))
         {
             PanelEffectiveParams.Visibility = Visibility.Collapsed;
             return;
@@ -552,7 +552,7 @@ public partial class ConnectionSettingsDrawer : UserControl
             ChkAudio.IsChecked = tpl.RedirectAudio;
             ChkClipboard.IsChecked = tpl.RedirectClipboard;
 
-            if (tpl.Protocol.Equals("ssh", StringComparison.OrdinalIgnoreCase))
+            if (tpl.Protocol.Equals(ProtocolKeys.Ssh, StringComparison.OrdinalIgnoreCase))
             {
                 TxtSshPort.Text     = tpl.Port.ToString();
                 TxtSshUsername.Text = tpl.Username;
@@ -612,7 +612,7 @@ public partial class ConnectionSettingsDrawer : UserControl
                 int.TryParse(cdItem.Tag?.ToString(), out var cd))
                 colorDepth = cd;
 
-            var isSsh = _currentAsset.Protocol.Equals("ssh", StringComparison.OrdinalIgnoreCase);
+            var isSsh = _currentAsset.Protocol.Equals(ProtocolKeys.Ssh, StringComparison.OrdinalIgnoreCase);
 
             // Width and height are stored unless the fit mode is kept, falling back to 1920 × 1080;
             // on the next bind of this asset, the drawer selects custom mode and the preview
@@ -695,7 +695,7 @@ public partial class ConnectionSettingsDrawer : UserControl
             Name = _currentAsset is not null
                 ? L10n.Format("Drawer_TemplateNameSuffix", _currentAsset.Name)
                 : L10n["Drawer_NewTemplate"],
-            Protocol = _currentAsset?.Protocol ?? "rdp",
+            Protocol = _currentAsset?.Protocol ?? ProtocolKeys.Rdp,
             Port = _currentAsset?.Port ?? ProtocolKeys.RdpDefaultPort,
             Username = _currentAsset?.Username ?? string.Empty,
             RdpWidth = resW,

@@ -60,7 +60,7 @@ namespace OpenNodeDesk
         private readonly ObservableCollection<ServerAssetViewModel> _viewAssets = new();
         private string _activeGroupFilter = "";
         private string _searchKeyword = "";
-        private string _inspectorProtocol = "rdp";
+        private string _inspectorProtocol = ProtocolKeys.Rdp;
         private string _assetApiUrl = "";
         private string _vncViewerPath = "";
         private string _vncArgumentTemplate = "";
@@ -1655,7 +1655,7 @@ namespace OpenNodeDesk
         private List<ServerAsset> CollectAssetModels()
         {
             return _allAssets.Select(a => a.Model)
-                .Where(a => string.Equals(a.Protocol, "ssh", StringComparison.OrdinalIgnoreCase))
+                .Where(a => string.Equals(a.Protocol, ProtocolKeys.Ssh, StringComparison.OrdinalIgnoreCase))
                 .ToList();
         }
 
@@ -2059,7 +2059,7 @@ namespace OpenNodeDesk
             // shown even when no row is selected.
             if (GridAssets.SelectedItem is ServerAssetViewModel asset)
             {
-                if (_inspectorProtocol.Equals("ssh", StringComparison.OrdinalIgnoreCase) && PanelSshWindowSize.Visibility == Visibility.Visible)
+                if (_inspectorProtocol.Equals(ProtocolKeys.Ssh, StringComparison.OrdinalIgnoreCase) && PanelSshWindowSize.Visibility == Visibility.Visible)
                 {
                     asset.Model = asset.Model with
                     {
@@ -2294,7 +2294,7 @@ namespace OpenNodeDesk
             if (_navMode == NavMode.Recent)
                 ApplyFilter();
 
-            if (string.Equals(asset.Protocol, "ssh", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(asset.Protocol, ProtocolKeys.Ssh, StringComparison.OrdinalIgnoreCase))
             {
                 try
                 {
@@ -2385,7 +2385,7 @@ namespace OpenNodeDesk
                 return;
             }
 
-            if (string.Equals(asset.Protocol, "vnc", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(asset.Protocol, ProtocolKeys.Vnc, StringComparison.OrdinalIgnoreCase))
             {
                 try
                 {
@@ -2493,7 +2493,7 @@ namespace OpenNodeDesk
             }
 
             var asset = sessionVm.Asset;
-            if (!string.Equals(asset.Protocol, "ssh", StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(asset.Protocol, ProtocolKeys.Ssh, StringComparison.OrdinalIgnoreCase))
                 return;
 
             if (!string.IsNullOrEmpty(error))
@@ -2603,7 +2603,7 @@ namespace OpenNodeDesk
 
                 InspectorTxtName.Text = asset.Model.Name;
                 // An empty protocol is shown and handled as RDP.
-                _inspectorProtocol = string.IsNullOrWhiteSpace(asset.Model.Protocol) ? "rdp" : asset.Model.Protocol;
+                _inspectorProtocol = string.IsNullOrWhiteSpace(asset.Model.Protocol) ? ProtocolKeys.Rdp : asset.Model.Protocol;
                 InspectorTxtTarget.Text = $"{_inspectorProtocol} · {asset.Model.Host}:{asset.Model.Port}";
                 ApplyInspectorProtocolVisibility();
                 TxtWidth.Text = asset.Model.RdpWidth?.ToString() ?? "1920";
@@ -2664,8 +2664,8 @@ namespace OpenNodeDesk
         private void ApplyInspectorProtocolVisibility()
         {
             string protocol = _inspectorProtocol;
-            bool isSsh = protocol.Equals("ssh", StringComparison.OrdinalIgnoreCase);
-            bool isVnc = protocol.Equals("vnc", StringComparison.OrdinalIgnoreCase);
+            bool isSsh = protocol.Equals(ProtocolKeys.Ssh, StringComparison.OrdinalIgnoreCase);
+            bool isVnc = protocol.Equals(ProtocolKeys.Vnc, StringComparison.OrdinalIgnoreCase);
             // Any protocol other than ssh or vnc shows the RDP resolution panel.
             PanelRdpResolution.Visibility = isSsh || isVnc ? Visibility.Collapsed : Visibility.Visible;
             PanelSshWindowSize.Visibility = isSsh ? Visibility.Visible : Visibility.Collapsed;

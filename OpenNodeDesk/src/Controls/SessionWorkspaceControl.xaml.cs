@@ -72,11 +72,11 @@ public partial class SessionWorkspaceControl : UserControl
 
         // Protocols are matched case-insensitively. Anything other than SSH or VNC is treated as
         // RDP.
-        if (asset.Protocol.Equals("SSH", StringComparison.OrdinalIgnoreCase))
+        if (asset.Protocol.Equals(ProtocolKeys.Ssh, StringComparison.OrdinalIgnoreCase))
         {
             vm.ViewElement = CreateSshTerminalView(vm, password, privateKeyPath, privateKeyPassphrase, jumpAsset, jumpPassword);
         }
-        else if (asset.Protocol.Equals("VNC", StringComparison.OrdinalIgnoreCase))
+        else if (asset.Protocol.Equals(ProtocolKeys.Vnc, StringComparison.OrdinalIgnoreCase))
         {
             vm.ViewElement = CreateVncPlaceholderView(vm, password);
         }

@@ -46,8 +46,8 @@ public class SessionItemViewModel : INotifyPropertyChanged
             // matched case-insensitively. Any protocol other than ssh or vnc gets "Administrator".
             return Protocol.ToLowerInvariant() switch
             {
-                "ssh" => "root",
-                "vnc" => "-",
+                ProtocolKeys.Ssh => "root",
+                ProtocolKeys.Vnc => "-",
                 _ => "Administrator"
             };
         }
