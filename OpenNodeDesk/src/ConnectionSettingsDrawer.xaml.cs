@@ -659,19 +659,19 @@ public partial class ConnectionSettingsDrawer : UserControl
     {
         if (sender is not Button btn || btn.Tag is not string tag) return;
 
-        var sw = (int)SystemParameters.PrimaryScreenWidth;
-        var sh = (int)SystemParameters.PrimaryScreenHeight;
+        var screenWidth = (int)SystemParameters.PrimaryScreenWidth;
+        var screenHeight = (int)SystemParameters.PrimaryScreenHeight;
 
         // Sizes use WPF device-independent units, and integer division truncates. For example, on
         // 1920 × 1080: quarter 960 × 540, sixth 640 × 540, ninth 640 × 360, splith 960 × 1080. Any
         // other tag is handled as splitv, giving 1920 × 540.
         var (w, h) = tag switch
         {
-            "quarter" => (sw / 2, sh / 2),
-            "sixth"   => (sw / 3, sh / 2),
-            "ninth"   => (sw / 3, sh / 3),
-            "splith"  => (sw / 2, sh),
-            _         => (sw, sh / 2),   // "splitv"
+            "quarter" => (screenWidth / 2, screenHeight / 2),
+            "sixth"   => (screenWidth / 3, screenHeight / 2),
+            "ninth"   => (screenWidth / 3, screenHeight / 3),
+            "splith"  => (screenWidth / 2, screenHeight),
+            _         => (screenWidth, screenHeight / 2),   // "splitv"
         };
 
         TxtSshWidth.Text  = w.ToString();
